@@ -604,7 +604,7 @@ public partial class frmCleaner : Form
             // Files are backed up only with the profile backup. A null folder means the backup
             // failed, and no deletion happens.
             string? folder = RegistryBackup.Create(
-                backupKeys, backupLog, hkcuFiles: machine ? null : files);
+                backupKeys, backupLog, files: machine ? null : files);
             if (folder is null)
             {
                 backupFailure = $"{PluginHives.ShortName(hive)} — {backupLog.FilePath}";

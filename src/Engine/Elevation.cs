@@ -73,7 +73,9 @@ internal static class Elevation
     private static string GetCurrentUserSid()
     {
         using var id = WindowsIdentity.GetCurrent();
-        return id.User?.Value ?? string.Empty;
+        // Mono has no SIDs (User throws NotImplementedException); the account's name stands in.
+        try { return id.User?.Value ?? string.Empty; }
+        catch (NotImplementedException) { return id.Name; }
     }
 
     private const int ErrorCancelled = 1223;

@@ -157,7 +157,7 @@ internal static class SilentCleaner
             var backupLog = FileLog.Create("profile-clean", new ConsoleProgress());
             var backupFolder = RegistryBackup.Create(
                 regKeys.Select(k => BackupKey.FromHkcuPath(k, "Norviren plug-in key")).ToList(),
-                backupLog, null, backupPaths, writeManifest: true);
+                backupLog, null, backupPaths);
             // A null folder means the backup failed, so the whole clean stops and packages,
             // folders and keys all stay in place.
             if (backupFolder is null)
