@@ -34,13 +34,14 @@ internal static class MigratedPluginDetector
     {
         var found = new List<MigratedPluginEntry>();
         var targetPath = PluginHives.PlugInsKeyPath(hive, target.Version);
+        // One classifier instance is built from the registry and reused for every GUID. It is
+        // built before the key is opened: it opens and closes the same Plug-Ins keys.
+        var classifier = SmartPluginClassifier.FromRegistry();
         using var hiveKey = PluginHives.OpenBase(hive);
         using var targetRoot = hiveKey.OpenSubKey(targetPath);
         if (targetRoot is null)
             return found;
 
-        // One classifier instance is built from the registry and reused for every GUID.
-        var classifier = SmartPluginClassifier.FromRegistry();
         foreach (var guid in targetRoot.GetSubKeyNames())
         {
             using var key = targetRoot.OpenSubKey(guid);

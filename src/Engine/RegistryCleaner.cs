@@ -16,12 +16,13 @@ internal static class RegistryCleaner
         // here.
         var subPath = $@"Software\McNeel\Rhinoceros\{rhino.Version}.0\Plug-Ins";
 
+        // The classifier is built once per scan and reused for every subkey; before the key is
+        // opened, since it opens and closes the same Plug-Ins key.
+        var classifier = SmartPluginClassifier.FromRegistry();
         using var plugins = Registry.CurrentUser.OpenSubKey(subPath);
         // A missing Plug-Ins key means no plug-ins, not an error.
         if (plugins == null) return found;
 
-        // The classifier is built once per scan and reused for every subkey.
-        var classifier = SmartPluginClassifier.FromRegistry();
         foreach (string name in plugins.GetSubKeyNames())
         {
             using var pluginKey = plugins.OpenSubKey(name);
