@@ -45,16 +45,16 @@ internal static class FileBackup
         // Drops duplicates and anything below an already-listed folder.
         var folders = kept
             .Where(r => Directory.Exists(r.Path))
-            .Select(r => r.Path + "\\")
+            .Select(r => r.Path + Path.DirectorySeparatorChar)
             .ToList();
-        // The trailing backslash on both sides keeps "C:\P\AB" from counting as inside "C:\P\A". A
+        // The trailing separator on both sides keeps "C:\P\AB" from counting as inside "C:\P\A". A
         // folder is not dropped for matching itself, only for lying below another listed folder.
         return kept
             .GroupBy(r => r.Path, StringComparer.OrdinalIgnoreCase)
             .Select(g => g.First())
             .Where(r => !folders.Any(f =>
-                (r.Path + "\\").StartsWith(f, StringComparison.OrdinalIgnoreCase)
-                && !f.Equals(r.Path + "\\", StringComparison.OrdinalIgnoreCase)))
+                (r.Path + Path.DirectorySeparatorChar).StartsWith(f, StringComparison.OrdinalIgnoreCase)
+                && !f.Equals(r.Path + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
             .ToList();
     }
 
@@ -139,9 +139,9 @@ internal static class FileBackup
     {
         if (string.IsNullOrWhiteSpace(entry.BackupRelPath) || Path.IsPathRooted(entry.BackupRelPath))
             return $"invalid backup path '{entry.BackupRelPath}'";
-        // The trailing backslash keeps a sibling folder such as "filesX" from passing the prefix
+        // The trailing separator keeps a sibling folder such as "filesX" from passing the prefix
         // test.
-        var filesRoot = Path.GetFullPath(Path.Combine(backupFolder, FilesFolderName)) + "\\";
+        var filesRoot = Path.GetFullPath(Path.Combine(backupFolder, FilesFolderName)) + Path.DirectorySeparatorChar;
         // GetFullPath collapses "..", so "files\..\x" resolves outside filesRoot and is refused.
         var backup = Path.GetFullPath(Path.Combine(backupFolder, entry.BackupRelPath));
         if (!backup.StartsWith(filesRoot, StringComparison.OrdinalIgnoreCase))
@@ -161,7 +161,7 @@ internal static class FileBackup
         // Targets under roaming AppData belong to the current user's profile, so the HKCU write
         // rule is applied to them as well.
         var needsAdmin = target.StartsWith(
-            RhinoInstallInfo.RoamingAppData().TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase);
+            RhinoInstallInfo.RoamingAppData().TrimEnd('\\') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
 
         if (entry.Kind == BackupFileKind.Folder)
         {

@@ -131,7 +131,7 @@ sealed class PluginInventory
         }
 
         if (!string.IsNullOrWhiteSpace(Rhino.InstallPath)
-            && fileName.StartsWith(Rhino.InstallPath.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+            && fileName.StartsWith(Rhino.InstallPath.TrimEnd('\\') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
         {
             return PluginSource.RhinoFolder;
         }
