@@ -702,6 +702,8 @@ public partial class frmCleaner : Form
         }
 
         pbMain.Value = pbMain.Maximum;
+        // Progress<T> posts each line to this thread: the summary comes after the lines still queued.
+        await Task.Yield();
         lblStatus.Text = $"Completato. Rimossi {removedPlugins} plugin, {removedKeys} chiavi di registro."
             + (backupFolder is null ? string.Empty : "\nBackup: " + backupFolder);
 
