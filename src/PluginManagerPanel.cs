@@ -88,7 +88,13 @@ internal sealed class PluginManagerPanel : UserControl
         lstPlugins.Columns.Add("Origine", 95);
         lstPlugins.Columns.Add("Stato", 75);
         lstPlugins.ItemCheck += lstPlugins_ItemCheck;
-        lstPlugins.ItemChecked += (_, _) => UpdateRemoveButton();
+        lstPlugins.ItemChecked += (_, e) =>
+        {
+            // Mono's ListView ignores the NewValue that ItemCheck sets: a protected row is unchecked again here.
+            if (e.Item.Checked && !IsRemovable(e.Item.Tag))
+                e.Item.Checked = false;
+            UpdateRemoveButton();
+        };
 
         pbPlugins.Location = new(8, 292);
         pbPlugins.Size = new(640, 8);
