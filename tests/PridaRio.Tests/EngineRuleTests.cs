@@ -63,6 +63,9 @@ public class EngineRuleTests
         Assert.Equal("folder entry with reason Rhp", Check("files/000/S3D_Foo (x)", plugins, BackupFileKind.Folder));
         Assert.Equal("outside Rhino Plug-ins/packages folders",
                      Check("files/000/S3D_Foo (x)", box.Root, BackupFileKind.Folder, BackupFileReason.PluginFolder));
+
+        Elevation.Initialize([Elevation.UserSidFlag, "S-1-5-21-0-0-0-1001"]);      // elevated as another account
+        Assert.Equal(PluginHives.CannotWriteReason(PluginHive.CurrentUser), Check("files/001", rhp));
     }
 
     [Theory]

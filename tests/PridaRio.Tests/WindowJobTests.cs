@@ -228,7 +228,8 @@ public class WindowJobTests
             catch (Exception e) { error = ExceptionDispatchInfo.Capture(e); }
             done.Set();
         });
-        done.Wait();
+        // A modal dialog that nobody answers would block the thread for good.
+        Assert.True(done.Wait(TimeSpan.FromMinutes(2)), "the window did not finish (a dialog open?)");
         error?.Throw();
         return result;
     }
