@@ -86,9 +86,8 @@ public class WindowJobTests
 
         Run(() =>
         {
-            using var form = Open(new frmCleaner(9, true));
+            using var form = PluginsTab();
             var label = Named<Label>(form, "lblPlugins");
-            Until(() => label.Text.StartsWith("Rhino 9:"));
             var list = Named<ListView>(form, "lstPlugins");
             Assert.Equal("Rhino 9: 3 registrazioni, 1 pacchetti Yak, 2 elementi rimovibili.", label.Text);
             Assert.Equal([["[Yak] S3D_Tools (1 plugin)", "Norviren.net", "Norviren", "Yak", "Installato"],
@@ -125,8 +124,7 @@ public class WindowJobTests
 
         Run(() =>
         {
-            using var form = Open(new frmCleaner(9, true));
-            Until(() => Named<Label>(form, "lblPlugins").Text.StartsWith("Rhino 9:"));
+            using var form = PluginsTab();
             Assert.Equal("Gestione plugin", form.Controls.OfType<TabControl>().Single().SelectedTab.Text);
             Assert.Equal([["S3D_Foo", "", "Norviren", "AppData Plug-ins", "Migrato da R8"], ["S3D_Installer", "", "Norviren", "AppData Plug-ins (HKLM)", "Migrato da R8"]],
                          Rows(Named<ListView>(form, "lstPlugins")));
@@ -155,9 +153,8 @@ public class WindowJobTests
 
         Run(() =>
         {
-            using var form = Open(new frmCleaner(9, true));
+            using var form = PluginsTab();
             var label = Named<Label>(form, "lblPlugins");
-            Until(() => label.Text.StartsWith("Rhino 9:"));
             var list = Named<ListView>(form, "lstPlugins");
             Find<CheckBox>(form, "Mostra plugin McNeel")!.Checked = true;
             ListViewItem Row(string name) => list.Items.Cast<ListViewItem>().Single(i => i.Text == name);
@@ -192,6 +189,14 @@ public class WindowJobTests
     private static T Open<T>(T form) where T : Form
     {
         form.Show();
+        return form;
+    }
+
+    // --gui-version 9 --gui-tab plugins, once the panel has loaded.
+    private static frmCleaner PluginsTab()
+    {
+        var form = Open(new frmCleaner(9, true));
+        Until(() => Named<Label>(form, "lblPlugins").Text.StartsWith("Rhino 9:"));
         return form;
     }
 
