@@ -711,7 +711,7 @@ public partial class frmCleaner : Form
         DesignStyle.StyleActiveButton(btnClose);
     }
 
-    private void btnRestore_Click(object? sender, EventArgs e)
+    private async void btnRestore_Click(object? sender, EventArgs e)
     {
         using var picker = new FolderBrowserDialog
         {
@@ -779,6 +779,8 @@ public partial class frmCleaner : Form
         FileLog log = FileLog.Create("r9-restore", progress,
             hasMachineKeys ? FileLog.MachineFolder : null);
         RegistryRestoreResult result = RegistryRestore.Restore(folder, log);
+        // Progress<T> posts each line to this thread: the result comes after the lines still queued.
+        await Task.Yield();
         lblStatus.Text = result.SkippedReason is not null
             ? "Ripristino non eseguito: " + result.SkippedReason + "."
             : $"Ripristino: {result.Restored} chiavi, {result.FilesRestored} cartelle/file ripristinati"
