@@ -31,14 +31,12 @@ sealed class Sandbox : IDisposable
 
     public string AppData => Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
 
-    /// <summary>A registered Rhino install with the Yak stand-in in its System folder.</summary>
+    /// <summary>A registered Rhino install with the Yak stand-in in its System folder (stubs/rhino/make-install.sh).</summary>
     public RhinoInstallInfo Rhino(int version)
     {
         var install = new RhinoInstallInfo(version, Path.Combine(Root, $"Rhino{version}"));
-        Directory.CreateDirectory(Path.GetDirectoryName(install.YakExePath)!);
-        System.IO.File.Copy(Path.Combine(Repo, "stubs", "yak", "bin", "Debug", "net48", "Yak.exe"), install.YakExePath);
-        using var key = Key(PluginHive.CurrentUser, $@"Software\McNeel\Rhinoceros\{version}.0\Install");
-        key.SetValue("InstallPath", install.InstallPath);
+        Key(PluginHive.CurrentUser, $@"Software\McNeel\Rhinoceros\{version}.0\Install").Dispose(); // removed at the end
+        Assert.Equal(0, Bash(Path.Combine(Repo, "stubs", "rhino", "make-install.sh"), version.ToString(), install.InstallPath).Code);
         return install;
     }
 
@@ -99,11 +97,13 @@ sealed class Sandbox : IDisposable
     }
 
     /// <summary>Starts the program as the README does (start.sh), with this sandbox's folders.</summary>
-    public (int Code, string Output) Start(params string[] args)
+    public (int Code, string Output) Start(params string[] args) => Bash(Path.Combine(Repo, "start.sh"), args);
+
+    private static (int Code, string Output) Bash(string script, params string[] args)
     {
         var psi = new ProcessStartInfo("bash")
         {
-            Arguments = string.Join(" ", new[] { Path.Combine(Repo, "start.sh") }.Concat(args).Select(a => "\"" + a + "\"")),
+            Arguments = string.Join(" ", new[] { script }.Concat(args).Select(a => "\"" + a + "\"")),
             UseShellExecute = false,
             RedirectStandardOutput = true,
             RedirectStandardError = true,
