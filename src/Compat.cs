@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Reflection;
 
 namespace PridaRio;
 
@@ -15,6 +16,15 @@ internal static class Compat
             ? Path.IsPathRooted(path)
             : path.Length >= 3 && path[1] == ':' && path[2] is '\\' or '/'
               || path.Length >= 2 && path[0] is '\\' or '/' && path[1] is '\\' or '/';
+    }
+
+    extension(Environment)
+    {
+        /// <summary>
+        /// The program's own file. Found before Polyfill's, which gives the main module: under
+        /// Mono the runtime, not this program.
+        /// </summary>
+        public static string? ProcessPath => Assembly.GetEntryAssembly()?.Location;
     }
 
     extension(FolderBrowserDialog dialog)
