@@ -89,7 +89,7 @@ public class EngineRuleTests
 
         Assert.Equal((0, 1), (result.Restored, result.Failed));
         Assert.Contains(log, l => l.StartsWith("[Restore] REFUSED S3D_Foo") && l.Contains(refusal));
-        Assert.False(Sandbox.Exists(PluginHive.CurrentUser, R9 + G));
+        Assert.False(PluginHives.KeyExists(PluginHive.CurrentUser, R9 + G));
     }
 
     [Fact]

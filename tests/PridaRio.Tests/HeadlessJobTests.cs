@@ -23,11 +23,11 @@ public class HeadlessJobTests
         var (key, rhp) = Migrated(box);
 
         Assert.Equal(0, box.Start("--fix-r9-profile", "--dry-run").Code);
-        Assert.True(Sandbox.Exists(PluginHive.CurrentUser, key));
+        Assert.True(PluginHives.KeyExists(PluginHive.CurrentUser, key));
         Assert.False(Directory.Exists(RegistryBackup.DefaultRoot));
 
         Assert.Equal(0, box.Start("--fix-r9-profile").Code);
-        Assert.False(Sandbox.Exists(PluginHive.CurrentUser, key));
+        Assert.False(PluginHives.KeyExists(PluginHive.CurrentUser, key));
         var backup = Assert.Single(Directory.GetDirectories(RegistryBackup.DefaultRoot));
         var entry = Assert.Single(RegistryBackup.LoadManifest(backup)!.Entries);
         Assert.Equal(key, entry.Key.RegPath);
@@ -65,7 +65,7 @@ public class HeadlessJobTests
 
         Assert.False(Directory.Exists(Path.Combine(rhino.PackagesFolder, "S3D_Tools")));
         Assert.False(Directory.Exists(folder));
-        Assert.False(Sandbox.Exists(PluginHive.CurrentUser, key));
+        Assert.False(PluginHives.KeyExists(PluginHive.CurrentUser, key));
         Assert.True(File.Exists(other));
         var manifest = RegistryBackup.LoadManifest(Assert.Single(Directory.GetDirectories(RegistryBackup.DefaultRoot)))!;
         Assert.Equal(key, Assert.Single(manifest.Entries).Key.RegPath);
@@ -83,7 +83,7 @@ public class HeadlessJobTests
 
         Assert.Equal(0, box.Start("--install", "--machine", "--v9").Code);
 
-        Assert.False(Sandbox.Exists(PluginHive.LocalMachine, key));
+        Assert.False(PluginHives.KeyExists(PluginHive.LocalMachine, key));
         var backup = Assert.Single(Directory.GetDirectories(RegistryBackup.MachineRoot));
         Assert.Equal(PluginHive.LocalMachine, Assert.Single(RegistryBackup.LoadManifest(backup)!.Entries).Key.Hive);
         Assert.Single(Directory.GetFiles(FileLog.MachineFolder, "r9-machine-*.log"));
@@ -106,7 +106,7 @@ public class HeadlessJobTests
             Assert.Contains("[Fix] Rhino is running — skipped.", output);
             Assert.Equal(0, box.Start("--install").Code);
         }
-        Assert.True(Sandbox.Exists(PluginHive.CurrentUser, key));
+        Assert.True(PluginHives.KeyExists(PluginHive.CurrentUser, key));
         Assert.False(Directory.Exists(RegistryBackup.DefaultRoot));
     }
 

@@ -72,8 +72,6 @@ sealed class Sandbox : IDisposable
         return root.CreateSubKey(path)!;
     }
 
-    public static bool Exists(PluginHive hive, string path) => PluginHives.KeyExists(hive, path);
-
     public static string? FileNameOf(PluginHive hive, string path)
     {
         using var root = PluginHives.OpenBase(hive);

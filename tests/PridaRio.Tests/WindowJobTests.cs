@@ -50,8 +50,8 @@ public class WindowJobTests
                       @"   [Reg] HKCU\Software\Norviren.net (licenza e impostazioni)"], rows);
         var backup = Assert.Single(Directory.GetDirectories(RegistryBackup.DefaultRoot));
         Assert.Equal("Completato. Rimossi 3 plugin, 1 chiavi di registro.\nBackup: " + backup, status);
-        Assert.False(Sandbox.Exists(PluginHive.CurrentUser, key));
-        Assert.True(Sandbox.Exists(PluginHive.CurrentUser, @"Software\Norviren.net"));
+        Assert.False(PluginHives.KeyExists(PluginHive.CurrentUser, key));
+        Assert.True(PluginHives.KeyExists(PluginHive.CurrentUser, @"Software\Norviren.net"));
         Assert.Empty(Directory.GetDirectories(Path.Combine(box.AppData, "McNeel", "Rhinoceros", "8.0", "Plug-ins")));
         Assert.Empty(Directory.GetDirectories(Path.Combine(box.AppData, "McNeel", "Rhinoceros", "packages", "8.0")));
     }
@@ -105,7 +105,7 @@ public class WindowJobTests
             Until(() => label.Text.StartsWith("Rhino 9:"));
             Assert.Equal(["Other"], Rows(list).Select(r => r[0]));
         });
-        Assert.False(Sandbox.Exists(PluginHive.CurrentUser, key));
+        Assert.False(PluginHives.KeyExists(PluginHive.CurrentUser, key));
         Assert.False(Directory.Exists(Path.Combine(rhino.PackagesFolder, "S3D_Tools")));
         var manifest = RegistryBackup.LoadManifest(Assert.Single(Directory.GetDirectories(RegistryBackup.DefaultRoot)))!;
         Assert.Equal(key, Assert.Single(manifest.Entries).Key.RegPath);
