@@ -566,6 +566,10 @@ public partial class frmCleaner : Form
                 case CleanupTarget.TargetType.RegistryKey:
                     keys.Add(BackupKey.FromHkcuPath(target.Value, "Norviren plug-in key"));
                     break;
+                // The root key (license and settings) is saved too, when there is one.
+                case CleanupTarget.TargetType.RegistryRoot when PluginHives.KeyExists(PluginHive.CurrentUser, target.Value):
+                    keys.Add(BackupKey.FromHkcuPath(target.Value, "Norviren.net root key"));
+                    break;
             }
         }
 

@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Security.Principal;
+using System.Text.RegularExpressions;
 
 namespace PridaRio.Engine;
 
@@ -46,8 +47,11 @@ internal static class Elevation
         // Keeps the original user's SID across repeated relaunches, as an elevated admin account
         // has its own HKCU.
         var sid = LaunchingUserSid ?? CurrentUserSid;
-        // Always forward the SID, whether it came from the parent or from us.
-        var forwarded = args.Where(a => !a.Equals(UserSidFlag, StringComparison.OrdinalIgnoreCase))
+        // Always forward the SID, whether it came from the parent or from us; an old flag is
+        // dropped with its value.
+        bool IsSidFlag(string a) => a.Equals(UserSidFlag, StringComparison.OrdinalIgnoreCase);
+        var forwarded = args.Where((a, n) => !IsSidFlag(a)
+                                   && !(n > 0 && IsSidFlag(args[n - 1]) && !a.StartsWith("--", StringComparison.Ordinal)))
                             .Concat([UserSidFlag, sid]);
         var psi = new ProcessStartInfo
         {
@@ -60,8 +64,10 @@ internal static class Elevation
         catch (Win32Exception ex) when (ex.NativeErrorCode == ErrorCancelled) { return false; }
     }
 
+    // Backslashes before a quote, or before the closing one, are doubled so they stay literal.
     private static string Quote(string a) =>
-        a.Length > 0 && a.IndexOfAny([' ', '\t', '"']) < 0 ? a : "\"" + a.Replace("\"", "\\\"") + "\"";
+        a.Length > 0 && a.IndexOfAny([' ', '\t', '"']) < 0 ? a
+            : "\"" + Regex.Replace(a, @"(\\*)(""|\z)", m => m.Groups[1].Value + m.Groups[1].Value + (m.Groups[2].Length > 0 ? "\\\"" : "")) + "\"";
 
     private static bool GetIsElevated()
     {

@@ -76,7 +76,7 @@ internal static class MigratedPluginDetector
         int target, PluginHive hive, string guid, string fileName)
     {
         // A FileName naming an older version wins over every other signal.
-        if (TryGetOlderVersion(fileName, out var olderVer))
+        if (TryGetOlderVersion(fileName, out var olderVer) && olderVer < target)
             return (MigrationReason.FileNamePointsToOlderVersion, olderVer);
 
         var overwritten = 0;

@@ -191,13 +191,16 @@ internal static class RegistryRestore
     }
 
     /// <summary>
-    /// Refuse any manifest entry that wasn't migration junk. This guards the tool against a
-    /// hand-edited manifest — including one whose <c>.reg</c> tries to write outside the key.
+    /// Refuse any manifest entry that wasn't migration junk or the Norviren.net root key the
+    /// cleaner removed. This guards the tool against a hand-edited manifest — including one whose
+    /// <c>.reg</c> tries to write outside the key.
     /// </summary>
     private static string? Validate(string folder, BackupManifestEntry entry)
     {
         var key = entry.Key;
-        if (!PluginKeyCleaner.IsPlugInKey(key)
+        var rootKey = key.Hive == PluginHive.CurrentUser
+                   && key.RegPath.Equals(@"Software\Norviren.net", StringComparison.OrdinalIgnoreCase);
+        if (!(PluginKeyCleaner.IsPlugInKey(key) || rootKey)
             || (entry.Plugin is not null && !MigratedPluginCleaner.IsSafeTarget(entry.Plugin)))
         {
             return $"key outside target profile ({key.DisplayPath})";

@@ -30,7 +30,10 @@ internal static class RhpFrameworkInspector
             var key = (path.ToUpperInvariant(), File.GetLastWriteTimeUtc(path));
             // Under contention Read may run more than once for one key; the result is the same
             // either way.
-            return Cache.GetOrAdd(key, _ => Read(path));
+            var framework = Cache.GetOrAdd(key, _ => Read(path));
+            // Unknown is not kept: a file locked or still being written is read again next time.
+            if (framework == RhpFramework.Unknown) Cache.TryRemove(key, out _);
+            return framework;
         }
         catch (Exception)
         {

@@ -28,7 +28,7 @@ internal static class YakUninstaller
         // packages.
         if (!File.Exists(rhino.YakExePath))
             return new List<string>();
-        return ParsePackageList(await RunYakAsync(rhino.YakExePath, "list"));
+        return ParsePackageList((await RunYakAsync(rhino.YakExePath, "list")).Output);
     }
 
     /// <summary>Package id per "Id (Version)" line; other lines are skipped.</summary>
@@ -54,16 +54,17 @@ internal static class YakUninstaller
         }
 
         progress?.Report($"[Yak] Uninstalling {packageId} (Rhino {rhino.Version})…");
-        var output = await RunYakAsync(rhino.YakExePath, "uninstall", packageId);
-        // Success = yak reports it did something, or reports no error
-        bool ok = output.Contains("successfully", StringComparison.OrdinalIgnoreCase)
-               || output.Contains("removed", StringComparison.OrdinalIgnoreCase)
-               || !output.Contains("error", StringComparison.OrdinalIgnoreCase);
+        var (code, output) = await RunYakAsync(rhino.YakExePath, "uninstall", packageId);
+        // Success = yak exits with 0 and reports it did something, or reports no error
+        bool ok = code == 0
+               && (output.Contains("successfully", StringComparison.OrdinalIgnoreCase)
+                   || output.Contains("removed", StringComparison.OrdinalIgnoreCase)
+                   || !output.Contains("error", StringComparison.OrdinalIgnoreCase));
         progress?.Report($"[Yak] {packageId}: {(ok ? "OK" : "FAILED")}");
         return ok;
     }
 
-    private static Task<string> RunYakAsync(string yakExePath, params string[] args) =>
+    private static Task<(int Code, string Output)> RunYakAsync(string yakExePath, params string[] args) =>
         Task.Run(() =>
         {
             var psi = new ProcessStartInfo(yakExePath)
@@ -76,14 +77,13 @@ internal static class YakUninstaller
             foreach (var arg in args)
                 psi.ArgumentList.Add(arg);
             using var proc = Process.Start(psi);
-            if (proc is null) return string.Empty;
-            // stdout is read fully before stderr. If stderr fills its pipe first, the process can
-            // block.
+            if (proc is null) return (-1, string.Empty);
+            // stderr is read while stdout is, so neither pipe can fill and block the process.
+            var error = proc.StandardError.ReadToEndAsync();
             string output = proc.StandardOutput.ReadToEnd();
-            string error = proc.StandardError.ReadToEnd();
             proc.WaitForExit();
             // stderr is appended after stdout, so the success words and the error check also see
             // error text.
-            return output + error;
+            return (proc.ExitCode, output + error.Result);
         });
 }

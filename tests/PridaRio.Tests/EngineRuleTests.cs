@@ -126,6 +126,10 @@ public class EngineRuleTests
             [Id(3)] = (MigrationReason.GuidMatchesOlderVersionFileMissing, 8),
             [Id(4)] = (MigrationReason.IncompatibleFramework, 8),
         }, found);
+
+        // A Rhino 8 target's own folder is not an older version's.
+        box.PlugIn(PluginHive.CurrentUser, 8, Id(8), "S3D_G", "", @"C:\Users\u\AppData\Roaming\McNeel\Rhinoceros\8.0\Plug-ins\S3D_G.rhp");
+        Assert.Empty(MigratedPluginDetector.Detect(new RhinoInstallInfo(8, box.Root)));
     }
 
     [Fact]
@@ -156,6 +160,16 @@ public class EngineRuleTests
     public void YakListGivesThePackageIdOfEachPackageLine()
         => Assert.Equal(["S3D_Tools", "Other"],
             YakUninstaller.ParsePackageList("S3D_Tools (1.2.0)\r\n  Other (2.0)  \n\nno packages (here) yet\nError: x\n"));
+
+    [Fact]
+    public async Task YakUninstallThatExitsWithAnErrorCodeFailsEvenWithoutAnErrorMessage()
+    {
+        using var box = new Sandbox();
+        var rhino = box.Rhino(8);
+        File.WriteAllText(rhino.YakExePath, "#!/bin/sh\nexit 1\n");
+        System.Diagnostics.Process.Start("chmod", $"+x \"{rhino.YakExePath}\"")!.WaitForExit();
+        Assert.False(await YakUninstaller.UninstallAsync("S3D_Tools", rhino, null));
+    }
 
     [Fact]
     public void FileBackupKeepsOneEntryPerFolderAndStopsAboveItsSizeLimit()

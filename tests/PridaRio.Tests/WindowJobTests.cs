@@ -20,18 +20,20 @@ public class WindowJobTests
         box.Rhino(8);
         box.File("McNeel/Rhinoceros/packages/8.0/S3D_Tools/1.0/S3D_Tools.rhp");
         box.File("McNeel/Rhinoceros/8.0/Plug-ins/S3D_Foo (x)/S3D_Foo.rhp");
-        box.Key(PluginHive.CurrentUser, @"Software\Norviren.net").Dispose();
+        using (var root = box.Key(PluginHive.CurrentUser, @"Software\Norviren.net")) root.SetValue("Licenza", "L-1");
         return box.PlugIn(PluginHive.CurrentUser, 8, Foo, "S3D_Foo", "Norviren.net");
     }
 
-    // Scans Rhino 8 on load (--gui-version 8), then "Rimuovi tutto"; returns the status line.
-    private static string CleanThroughTheForm(List<string>? rows = null) => Run(() =>
+    // Scans Rhino 8 on load (--gui-version 8), checks the root key row when asked, then "Rimuovi
+    // tutto"; returns the status line.
+    private static string CleanThroughTheForm(List<string>? rows = null, bool root = false) => Run(() =>
     {
         using var form = Open(new frmCleaner(8, false));
         var status = Named<Label>(form, "lblStatus");
         Until(() => status.Text.StartsWith("Pronto."));
         var list = Named<ListView>(form, "lstTargets");
         rows?.AddRange(list.Items.Cast<ListViewItem>().Select(i => (i.Checked ? "x" : " ") + i.Text));
+        list.Items[list.Items.Count - 1].Checked = root;
         Named<Button>(form, "btnStart").PerformClick();
         Until(() => status.Text.StartsWith("Completato."));
         return status.Text;
@@ -61,14 +63,17 @@ public class WindowJobTests
     {
         using var box = new Sandbox();
         var key = Norviren8(box);
-        CleanThroughTheForm();
+        CleanThroughTheForm(root: true);
+        Assert.False(PluginHives.KeyExists(PluginHive.CurrentUser, @"Software\Norviren.net"));
 
         // What btnRestore_Click does with the folder picked.
         var folder = RegistryRestore.ResolveFolder(Assert.Single(Directory.GetDirectories(RegistryBackup.DefaultRoot)))!;
         var result = RegistryRestore.Restore(folder, FileLog.Create("r9-restore", null));
 
-        Assert.Equal((1, 2, 0), (result.Restored, result.FilesRestored, result.Failed));
+        Assert.Equal((2, 2, 0), (result.Restored, result.FilesRestored, result.Failed));
         Assert.Equal("S3D_Foo", Named(key));
+        using (var root = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Norviren.net"))
+            Assert.Equal("L-1", root?.GetValue("Licenza"));
         Assert.True(File.Exists(Path.Combine(box.AppData, "McNeel/Rhinoceros/packages/8.0/S3D_Tools/1.0/S3D_Tools.rhp")));
         Assert.True(File.Exists(Path.Combine(box.AppData, "McNeel/Rhinoceros/8.0/Plug-ins/S3D_Foo (x)/S3D_Foo.rhp")));
     }
