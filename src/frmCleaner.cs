@@ -438,7 +438,7 @@ public partial class frmCleaner : Form
         rootItem.Tag = new CleanupTarget
         {
             Type = CleanupTarget.TargetType.RegistryRoot,
-            Value = @"Software\Norviren.net",
+            Value = RegistryCleaner.NorvirenNetKey,
         };
         lstTargets.Items.Add(rootItem);
 

@@ -8,6 +8,9 @@ namespace PridaRio.Engine;
 /// </summary>
 internal static class RegistryCleaner
 {
+    /// <summary>The HKCU root key of Norviren.net (licenses, settings).</summary>
+    public const string NorvirenNetKey = @"Software\Norviren.net";
+
     /// <summary>HKCU path under <c>Software\McNeel\Rhinoceros\[version].0\Plug-Ins</c> that belongs to Norviren.net.</summary>
     public static List<string> FindSmartPluginKeys(RhinoInstallInfo rhino)
     {
@@ -67,5 +70,5 @@ internal static class RegistryCleaner
     }
 
     public static void DeleteNorvirenNetKey(IProgress<string>? progress)
-        => DeleteKey(@"Software\Norviren.net", progress);
+        => DeleteKey(NorvirenNetKey, progress);
 }

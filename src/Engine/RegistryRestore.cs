@@ -199,7 +199,7 @@ internal static class RegistryRestore
     {
         var key = entry.Key;
         var rootKey = key.Hive == PluginHive.CurrentUser
-                   && key.RegPath.Equals(@"Software\Norviren.net", StringComparison.OrdinalIgnoreCase);
+                   && key.RegPath.Equals(RegistryCleaner.NorvirenNetKey, StringComparison.OrdinalIgnoreCase);
         if (!(PluginKeyCleaner.IsPlugInKey(key) || rootKey)
             || (entry.Plugin is not null && !MigratedPluginCleaner.IsSafeTarget(entry.Plugin)))
         {
