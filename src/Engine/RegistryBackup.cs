@@ -5,9 +5,9 @@ using System.Text.Json.Serialization;
 namespace PridaRio.Engine;
 
 /// <summary>
-/// Steps 1a–1c of the cleaner. Before touching anything, this writes a full
+/// Before the cleaner touches anything, this writes a full
 /// undo point: one <c>.reg</c> per plug-in key plus a <c>manifest.json</c>, all
-/// in a timestamped folder (migration 02 §3). The manifest
+/// in a timestamped folder. The manifest
 /// is what <see cref="RegistryRestore"/> reads back.
 /// </summary>
 internal static class RegistryBackup
@@ -19,7 +19,7 @@ internal static class RegistryBackup
     /// </summary>
     public static string DefaultRoot => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Norviren.net", "Cleaner", "Backups");
 
-    /// <summary>Where HKLM backups go — machine-wide, so only reachable elevated (machine-install 02 §3.8).</summary>
+    /// <summary>Where HKLM backups go — machine-wide, so only reachable elevated.</summary>
     public static string MachineRoot => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Norviren.net", "Cleaner", "Backups");
 
     /// <summary>Both roots, for readers. Per-user first so a no-arg restore prefers your own.</summary>
@@ -131,7 +131,7 @@ internal static class RegistryBackup
             if (manifest is null || manifest.FormatVersion > 4) return null;
 
             // A v1 manifest has no files list, and the restore engine would have nothing
-            // to verify the file backup against (migration 02 §4).
+            // to verify the file backup against.
             if (manifest.Entries is null || manifest.Files is null) return null;
 
             // v1 manifests carry a MigratedPluginEntry per key; lift them to BackupKey.

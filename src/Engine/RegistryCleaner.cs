@@ -3,7 +3,7 @@ using Microsoft.Win32;
 namespace PridaRio.Engine;
 
 /// <summary>
-/// Step 1g of the legacy migration: delete the stale <c>Software\Norviren.net</c> tree.
+/// Deletes the stale <c>Software\Norviren.net</c> tree.
 /// Run after backup/restore and key deletion — only when that tree existed at scan time.
 /// </summary>
 internal static class RegistryCleaner
@@ -31,8 +31,8 @@ internal static class RegistryCleaner
             using var pluginKey = plugins.OpenSubKey(name);
             if (pluginKey == null) continue;
 
-            // BrandSource alone is authoritative (Kit 01 §3); the shared family catches
-            // known IDs and other publisher volumes too.
+            // Direct markers decide first; a GUID or name learned from an intact entry also
+            // counts.
             if (classifier.IsSmart(pluginKey, name, rhino.Version))
                 found.Add(subPath + "\\" + name);
         }

@@ -19,7 +19,7 @@ internal sealed class RegistryRestoreResult
     /// <summary>
     /// Where the current state of those same keys was copied before they were replaced.
     /// Restore deletes a key tree and then imports a file — without this, a mistaken
-    /// restore would leave the user with no way back (migration 02 §5).
+    /// restore would leave the user with no way back.
     /// </summary>
     public string? PreRestoreFolder { get; set; }
 
@@ -41,7 +41,7 @@ internal static class RegistryRestore
     /// <c>latest</c> means the newest folder under <paramref name="root"/>, or under
     /// every known root when <paramref name="root"/> is <see langword="null"/> — so a
     /// per-user restore still finds an elevated HKLM backup without being told where it
-    /// is (machine-install 02 §3.8).
+    /// is.
     /// </summary>
     public static string? ResolveFolder(string? folderOrLatest, string? root = null)
     {
@@ -104,7 +104,7 @@ internal static class RegistryRestore
             result.Failed++;
         }
 
-        // Checkpoint the current state of the keys about to be replaced (migration 02 §5.3).
+        // Checkpoint the current state of the keys about to be replaced.
         var existingKeys = ready.Select(e => e.Key)
                        .Where(p => PluginHives.KeyExists(p.Hive, p.RegPath))
                        .ToList();
@@ -163,7 +163,7 @@ internal static class RegistryRestore
             }
         }
 
-        // Only files that pass validation against this backup's keys are restored (02 §5.4).
+        // Only files that pass validation against this backup's keys are restored.
         var keys = manifest.Entries.Select(e => e.Key).ToList();
         foreach (var file in manifest.Files)
         {

@@ -12,7 +12,7 @@ internal static class RhinoDetector
     /// <summary>
     /// Windows registry: ею Rhino прописывают путь к папке установки.
     /// Проверяем CurrentUser первым — у «Serial Number test installs» путь обычно
-    /// там, не трогая HKLM (docs/migration/01 §9.3).
+    /// там, не трогая HKLM.
     /// </summary>
     public static List<RhinoInstallInfo> Detect()
     {
@@ -31,7 +31,7 @@ internal static class RhinoDetector
 
     private static string? TryGetInstallPath(int version)
     {
-        // Порядок по docs/migration/01 §9.3: сначала CurrentUser, затем HKLM 64-bit.
+        // Порядок: сначала CurrentUser, затем HKLM 64-bit.
         var subPath = $@"Software\McNeel\Rhinoceros\{version}.0\Install";
 
         // A non-blank HKCU value wins, and HKLM is then never read.
@@ -55,7 +55,7 @@ internal sealed class RhinoInstallInfo
 {
     /// <summary>
     /// Overridable in tests: the cleaner must never look at the real machine's
-    /// <c>%AppData%</c> when it is exercising its own logic (machine-install 02 §6.3).
+    /// <c>%AppData%</c> when it is exercising its own logic.
     /// </summary>
     internal static Func<string> RoamingAppData { get; set; } = DefaultRoamingAppData;
 
