@@ -74,8 +74,8 @@ static class Program
         Application.SetCompatibleTextRenderingDefault(false);
         // A missing or non-numeric value leaves the version unset and the form picks its own
         // default.
-        int? guiVersion = int.TryParse(ValueAfter(args, "--gui-version"), out var v) ? v : null;
-        bool guiPluginsTab = string.Equals(ValueAfter(args, "--gui-tab"), "plugins", StringComparison.OrdinalIgnoreCase);
+        int? guiVersion = int.TryParse(ValueAfter(args, frmCleaner.GuiVersionFlag), out var v) ? v : null;
+        bool guiPluginsTab = string.Equals(ValueAfter(args, frmCleaner.GuiTabFlag), "plugins", StringComparison.OrdinalIgnoreCase);
         Application.Run(new frmCleaner(guiVersion, guiPluginsTab));
         return ExitOk;
     }

@@ -148,7 +148,7 @@ internal static class FilesCleaner
             (Microsoft.Win32.RegistryKey Hive, string Path)[] sources =
             {
                 (Microsoft.Win32.Registry.CurrentUser, $"{MigratedPluginDetector.PlugInsKeyPath(v)}\\{guid}"),
-                (hklm, $"SOFTWARE\\McNeel\\Rhinoceros\\{v}.0\\Plug-ins\\{guid}"),
+                (hklm, $"{PluginHives.PlugInsKeyPath(PluginHive.LocalMachine, v)}\\{guid}"),
             };
             foreach (var (hive, path) in sources)
             {

@@ -126,9 +126,9 @@ internal static class RegistryBackup
         try
         {
             var manifest = JsonSerializer.Deserialize<BackupManifest>(File.ReadAllText(path), JsonOptions);
-            // Manifests newer than format 4 are rejected rather than read with fields this code
-            // does not know.
-            if (manifest is null || manifest.FormatVersion > 4) return null;
+            // Manifests newer than the current format are rejected rather than read with fields
+            // this code does not know.
+            if (manifest is null || manifest.FormatVersion > BackupManifest.CurrentFormatVersion) return null;
 
             // A v1 manifest has no files list, and the restore engine would have nothing
             // to verify the file backup against.

@@ -17,7 +17,7 @@ internal static class RegistryCleaner
         var found = new List<string>();
         // Only the HKCU plug-in list for this exact version is scanned; HKLM is not looked at
         // here.
-        var subPath = $@"Software\McNeel\Rhinoceros\{rhino.Version}.0\Plug-Ins";
+        var subPath = MigratedPluginDetector.PlugInsKeyPath(rhino.Version);
 
         // The classifier is built once per scan and reused for every subkey; before the key is
         // opened, since it opens and closes the same Plug-Ins key.
