@@ -113,14 +113,14 @@ internal static class FilesCleaner
         // refused.
         var parent = Path.GetDirectoryName(full) ?? string.Empty;
 
-        var aux = Path.Combine(RhinoInstallInfo.RoamingAppData(), "McNeel", "Rhinoceros");
+        var rhinoAppData = Path.Combine(RhinoInstallInfo.RoamingAppData(), "McNeel", "Rhinoceros");
         var inPlugins = false;
         var inPackages = false;
         // Only majors 7, 8 and 9 are covered; a folder under any other version is refused.
         foreach (var v in new[] { 7, 8, 9 })
         {
-            inPlugins |= parent.Equals(Path.Combine(aux, $"{v}.0", "Plug-ins"), StringComparison.OrdinalIgnoreCase);
-            inPackages |= parent.Equals(Path.Combine(aux, "packages", $"{v}.0"), StringComparison.OrdinalIgnoreCase);
+            inPlugins |= parent.Equals(Path.Combine(rhinoAppData, $"{v}.0", "Plug-ins"), StringComparison.OrdinalIgnoreCase);
+            inPackages |= parent.Equals(Path.Combine(rhinoAppData, "packages", $"{v}.0"), StringComparison.OrdinalIgnoreCase);
         }
         if (!inPlugins && !inPackages)
             return "outside Rhino Plug-ins/packages folders";

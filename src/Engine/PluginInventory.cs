@@ -67,16 +67,16 @@ sealed class PluginInventory
     private void ReadHive(Microsoft.Win32.RegistryKey hive, PluginHive hiveKind, string baseKeyPath, SmartPluginClassifier classifier,
                           Dictionary<string, MigratedPluginEntry> migrated)
     {
-        using var dir = hive.OpenSubKey(baseKeyPath);
+        using var plugIns = hive.OpenSubKey(baseKeyPath);
         // A hive with no PlugIns key for this version simply contributes no plug-ins.
-        if (dir == null)
+        if (plugIns == null)
         {
             return;
         }
 
-        foreach (var guid in dir.GetSubKeyNames())
+        foreach (var guid in plugIns.GetSubKeyNames())
         {
-            using var sub = dir.OpenSubKey(guid);
+            using var sub = plugIns.OpenSubKey(guid);
             // A sub-key listed but not openable is skipped, so it never shows up and can never be
             // selected for removal.
             if (sub == null)

@@ -101,8 +101,8 @@ static class PluginRemover
         // change.
         foreach (var (hive, hiveKeys) in byHive.OrderBy(h => h.Key))
         {
-            var id = RegistryBackup.Create(hiveKeys, progress, backupRoot, hive == PluginHive.CurrentUser ? pkgFiles : null, true);
-            if (id == null)
+            var folder = RegistryBackup.Create(hiveKeys, progress, backupRoot, hive == PluginHive.CurrentUser ? pkgFiles : null, true);
+            if (folder == null)
             {
                 foreach (var existing in result.BackupFolders)
                 {
@@ -117,7 +117,7 @@ static class PluginRemover
                 return result;
             }
 
-            result.BackupFolders.Add(id);
+            result.BackupFolders.Add(folder);
         }
 
         var failedPackages = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -135,7 +135,7 @@ static class PluginRemover
             }
         }
 
-        foreach (var (plugin, yakPkg) in keys.Values.ToList())
+        foreach (var (plugin, yakPkg) in keys.Values)
         {
             // Keys of a package whose yak uninstall failed are kept, so registry and package
             // folder stay consistent.
