@@ -28,7 +28,7 @@ internal sealed class BackupManifestEntry
     /// Settable rather than init-only; deserialisation fills it, and it is null until then.
     /// </summary>
     public BackupKey Key { get; set; } = null!;
-    /// <summary>Relative path inside the backup folder, e.g. "registry/yak_3dbDuplicate_9.0.reg".</summary>
+    /// <summary>Relative path inside the backup folder, e.g. "9.0_{guid}.reg".</summary>
     public string RegFile { get; init; } = string.Empty;
     /// <summary>
     /// Full V9 metadata for entries backed up as part of a Rhino-8 migration.

@@ -10,7 +10,7 @@ internal sealed class BackupFile
     /// <summary>
     /// Relative to the backup folder, like BackupManifestEntry.RegFile.
     /// </summary>
-    public string BackupRelPath { get; init; } = string.Empty;   // e.g. "files/abc_MoveToTrash.dll"
+    public string BackupRelPath { get; init; } = string.Empty;   // e.g. "files/000/S3D_Foo.rhp"
     public BackupFileKind Kind { get; init; }
     public BackupFileReason Reason { get; init; }
     public long Bytes { get; init; }
