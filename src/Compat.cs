@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Reflection;
+using System.Text.RegularExpressions;
 
 namespace PridaRio;
 
@@ -45,10 +46,11 @@ internal static class Compat
 
 /// <summary>
 /// Appends each argument quoted: Windows reads a quoted argument the same way, and Mono, which
-/// splits Arguments with shell rules, keeps its backslashes.
+/// splits Arguments with shell rules, keeps its backslashes. Backslashes before a quote, or
+/// before the closing one, are doubled so they stay literal.
 /// </summary>
 internal sealed class QuotedArgumentList(ProcessStartInfo psi)
 {
-    public void Add(string argument) => psi.Arguments +=
-        (psi.Arguments.Length == 0 ? "\"" : " \"") + argument.Replace("\"", "\\\"") + "\"";
+    public void Add(string argument) => psi.Arguments += (psi.Arguments.Length == 0 ? "\"" : " \"")
+        + Regex.Replace(argument, @"(\\*)(""|\z)", m => m.Groups[1].Value + m.Groups[1].Value + (m.Groups[2].Length > 0 ? "\\\"" : "")) + "\"";
 }

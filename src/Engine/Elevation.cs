@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Security.Principal;
-using System.Text.RegularExpressions;
 
 namespace PridaRio.Engine;
 
@@ -56,18 +55,14 @@ internal static class Elevation
         var psi = new ProcessStartInfo
         {
             FileName = exe,
-            Arguments = string.Join(" ", forwarded.Select(Quote)),
             UseShellExecute = true,
             Verb = "runas"
         };
+        foreach (var a in forwarded)
+            psi.ArgumentList.Add(a);
         try { Process.Start(psi); return true; }
         catch (Win32Exception ex) when (ex.NativeErrorCode == ErrorCancelled) { return false; }
     }
-
-    // Backslashes before a quote, or before the closing one, are doubled so they stay literal.
-    private static string Quote(string a) =>
-        a.Length > 0 && a.IndexOfAny([' ', '\t', '"']) < 0 ? a
-            : "\"" + Regex.Replace(a, @"(\\*)(""|\z)", m => m.Groups[1].Value + m.Groups[1].Value + (m.Groups[2].Length > 0 ? "\\\"" : "")) + "\"";
 
     private static bool GetIsElevated()
     {
